@@ -406,8 +406,8 @@ namespace PelbeTo
 		}
 		public void DoTrace()
 		{
-			Console.WriteLine("Request sent: {0}", m_strRequest);
-			Console.WriteLine("Response received: {0}", m_strResponse);
+			Console.WriteLine("Request: {0}", m_strRequest);
+			Console.WriteLine("Response: {0}", m_strResponse);
 		}
 
 		public string GetPK(short nOffset, short nSize)
