@@ -231,9 +231,8 @@ namespace PelbeTo
 
 				return;
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				e.GetType();
 				SetMARespond(3);
 			}
 		}
@@ -245,8 +244,7 @@ namespace PelbeTo
 			try {
 				Socket client = state.workSocket;
 				client.EndConnect(ar);
-			} catch (Exception e) {
-				e.GetType();
+			} catch (Exception) {
 				state.SetMARespond(3);
 			}
 			state.jobDone.Set();
@@ -259,8 +257,7 @@ namespace PelbeTo
 				Socket client = state.workSocket;
 				client.BeginReceive(state.buffer,0,StateObject.BufferSize,0,
 					new AsyncCallback(ReceiveCallback), state);
-			} catch (Exception e) {
-				e.GetType();
+			} catch (Exception) {
 				state.SetMARespond(-1);
 				state.jobDone.Set();
 			}
@@ -286,8 +283,7 @@ namespace PelbeTo
 					}
 					state.jobDone.Set();
 				}
-			} catch (Exception e) {
-				e.GetType();
+			} catch (Exception) {
 				state.SetMARespond(-1);
 				state.jobDone.Set();
 			}
@@ -323,8 +319,7 @@ namespace PelbeTo
 			{
 				client.BeginSend(byteData, 0, byteData.Length, 0,
 					new AsyncCallback(SendCallback), state);
-			} catch (Exception e) {
-				e.GetType();
+			} catch (Exception) {
 				state.SetMARespond(4);
 				state.jobDone.Set();
 			}
@@ -338,8 +333,7 @@ namespace PelbeTo
 				int bytesSent = client.EndSend(ar);
 				Console.WriteLine("Sent {0} bytes to server.", bytesSent);
 					state.jobDone.Set();
-			} catch (Exception e) {
-				e.GetType();
+			} catch (Exception) {
 				state.SetMARespond(4);
 				state.jobDone.Set();
 			}
