@@ -58,8 +58,7 @@ namespace PelbeTo
 		private static string ShortToHexString(short nValue)
 		{		
 			byte 	byte01 = (byte)(nValue);
-			short	nTemp = nValue;
-			byte	byte23 = (byte)(nTemp>>8);
+			byte	byte23 = (byte)(nValue>>8);
 			string	str = ByteToHexString(byte01);
 			
 			str += ByteToHexString(byte23);
@@ -294,9 +293,9 @@ namespace PelbeTo
 			byte byteRetData = 0;
 
 			if(ch>='A' && ch <='F')
-				byteRetData = (byte)((int)ch-(int)'A'+10);
+				byteRetData = (byte)(ch-'A'+10);
 			else
-				byteRetData = (byte)((int)ch-(int)'0');
+				byteRetData = (byte)(ch-'0');
 				
 			return byteRetData;
 		}
@@ -354,7 +353,7 @@ namespace PelbeTo
 				m_nMAResp = 6;
 				return m_nMAResp;
 			}
-			m_nMAResp = (short)HexStringToByte(m_strResponse.Substring(6, 2));
+			m_nMAResp = HexStringToByte(m_strResponse.Substring(6, 2));
 			if(m_nMAResp>180 && m_nMAResp<256)
 				m_nMAResp-=256;
 			return m_nMAResp;
@@ -365,7 +364,7 @@ namespace PelbeTo
 				return m_nEnrolStatus;
 			if(m_strResponse.Length < 10)
 				return 0;
-			m_nEnrolStatus = (short)HexStringToByte(m_strResponse.Substring(8, 2));
+			m_nEnrolStatus = HexStringToByte(m_strResponse.Substring(8, 2));
 			if(m_nEnrolStatus>180 && m_nEnrolStatus<256)
 				m_nEnrolStatus-=256;
 			return m_nEnrolStatus;
