@@ -41,18 +41,14 @@ namespace PelbeTo
 		{
 			int		byte01 = HexStringToShort(str);
 			int		byte23 = HexStringToShort(str.Substring(4, 4));
-			int		retVal = (byte23<<16) | byte01;
-
-			return retVal;
+			return (byte23<<16) | byte01;
 		}
 
 		private static short HexStringToShort(string str)
 		{		
 			int		byte01 = HexStringToByte(str);
 			int		byte23 = HexStringToByte(str.Substring(2, 2));
-			int		retVal = (byte23<<8) | byte01;
-
-			return (short)retVal;
+			return (short)((byte23<<8) | byte01);
 		}
 
 		private static string ShortToHexString(short nValue)
@@ -131,9 +127,7 @@ namespace PelbeTo
 		{
 			byte	b1 = MakeByte(str[0]);
 			byte	b2 = MakeByte(str[1]);			
-			byte	retNumber = (byte)((b1<<4) | (b2&0x0f));
-
-			return retNumber;
+			return (byte)((b1<<4) | (b2&0x0f));
 		}
 		public static string ByteToHexString(Byte byteData)
 		{
@@ -153,9 +147,8 @@ namespace PelbeTo
 
 			for(int i = 0; i < nSize; i++)
 			{
-				int		byteData_i = byteData[i];
-				hexString[i*2] = hexDigits[ byteData_i >> 4 ];
-				hexString[i*2+1] = hexDigits[ byteData_i & 0x0F ];
+				hexString[i*2] = hexDigits[ byteData[i] >> 4 ];
+				hexString[i*2+1] = hexDigits[ byteData[i] & 0x0F ];
 			}
 
 			return new string(hexString);
@@ -375,8 +368,7 @@ namespace PelbeTo
 			if(m_strResponse.Length < 18)
 				return 0;
 
-			int	nUserDBID = HexStringToInt(m_strResponse.Substring(10, 8));
-			return nUserDBID;
+			return HexStringToInt(m_strResponse.Substring(10, 8));
  	    }
 
 		public short GetPKSize(short nOffset)
@@ -394,8 +386,7 @@ namespace PelbeTo
 				m_nMAResp = 6;
 				return 0;
 			}
-			short	nWordTemp = HexStringToShort(m_strResponse.Substring(nOffset+20, 4));
-			return nWordTemp;
+			return HexStringToShort(m_strResponse.Substring(nOffset+20, 4));
 		}
 		public void DoTrace()
 		{
