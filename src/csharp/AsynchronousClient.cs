@@ -341,7 +341,7 @@ namespace PelbeTo
 				return m_nMAResp;
 			}
 			byte	byteID = HexStringToByte(m_strResponse);
-			if(byteID!=33)		//return relpondStatus, message ID is invalid
+			if(byteID!=0x21)		//return relpondStatus, message ID is invalid
 			{
 				m_nMAResp = 6;
 				return m_nMAResp;
