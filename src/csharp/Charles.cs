@@ -73,7 +73,7 @@ namespace PelbeTo
 				pstrPK2 = string.Empty;
 			clientAPI.DoTrace();
 			clientAPI = null;
-			return pnMAResp == 0 ? false : true;
+			return pnMAResp != 0;
 		}
 		};
 	}
