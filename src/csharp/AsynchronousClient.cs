@@ -293,13 +293,13 @@ namespace PelbeTo
 			return byteRetData;
 		}
 
-		private static byte[] HexStringToByteArray(string szDataDB)
+		private static byte[] HexStringToByteArray(string strHex)
 		{	
-			byte[]		retData = new byte[szDataDB.Length / 2];
+			byte[]		retData = new byte[strHex.Length / 2];
 
-			for(int i = 0; i < szDataDB.Length; i += 2)
+			for(int i = 0; i < strHex.Length; i += 2)
 			{
-				retData[i/2] = HexStringToByte(szDataDB.Substring(i, 2));
+				retData[i/2] = HexStringToByte(strHex.Substring(i, 2));
 			}
 			return retData;
 		}
